@@ -188,8 +188,12 @@ namespace AlneVel
             if (string.IsNullOrWhiteSpace(ip))
                 return false;
                 
+            // Only the plain dotted form that ruleRegex reads back from rule names, so a rule once
+            // added is found again.
             IPAddress address;
-            return IPAddress.TryParse(ip, out address);
+            return IPAddress.TryParse(ip, out address)
+                && address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork
+                && address.ToString() == ip;
         }
 
         // 从字符串中提取所有有效的IP地址

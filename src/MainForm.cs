@@ -266,8 +266,8 @@ namespace AlneVel
                 scanTimer.Start();
                 // The timer's first tick comes only after a full interval, so one scan is started
                 // right away.
-                StartScan();
                 UpdateStatusLabel();
+                StartScan();
             }
             else
             {
@@ -306,7 +306,13 @@ namespace AlneVel
             UpdateStatus("正在扫描火绒日志...");
 
             // Run scan + firewall import on a background thread so UI stays responsive
-            System.Threading.ThreadPool.QueueUserWorkItem(_ => DoScanWork());
+            // The window may close between DoScanWork's handle check and its BeginInvoke, which
+            // then throws; uncaught on a pool thread, that would end the process.
+            System.Threading.ThreadPool.QueueUserWorkItem(_ =>
+            {
+                try { DoScanWork(); }
+                catch (InvalidOperationException) { isScanRunning = false; }
+            });
         }
 
         /// <summary>
@@ -462,12 +468,18 @@ namespace AlneVel
                 string localAppData = Environment.GetFolderPath(
                     Environment.SpecialFolder.CommonApplicationData);
                 string exportDir = Path.Combine(localAppData, "Alveto", "Sysdiag");
-                var files = Directory.GetFiles(exportDir, "*.txt");
+                // Recursive, so the files in the exports subfolder that LoadLogFile looks at are
+                // read too.
+                var files = Directory.GetFiles(exportDir, "*.txt", SearchOption.AllDirectories);
                 if (files.Length > 0)
                 {
                     foreach (string file in files)
                     {
-                        string content = File.ReadAllText(file, System.Text.Encoding.UTF8);
+                        string content;
+                        // A locked or unreadable file is skipped, so the other files are still
+                        // read.
+                        try { content = File.ReadAllText(file, System.Text.Encoding.UTF8); }
+                        catch { continue; }
                         FirewallManager tmp = new FirewallManager();
                         List<string> ips = tmp.ParseIPsFromString(content);
                         foreach (string ip in ips)

@@ -15,20 +15,24 @@ namespace AlneVel.Tests
         }
 
         [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void ScanBlocksLoggedAddressesAndListsThem(bool fromLogDb)
+        [InlineData(true, "")]
+        [InlineData(false, "")]
+        [InlineData(false, "exports")]
+        public void ScanBlocksLoggedAddressesAndListsThem(bool fromLogDb, string exportFolder)
         {
+            string exportDir = Path.Combine(Path.GetDirectoryName(LogDbPath), exportFolder);
+            Directory.CreateDirectory(exportDir);
             if (fromLogDb)
                 CreateLogDb("CREATE TABLE log (detail TEXT)", "INSERT INTO log VALUES ('blocked 192.0.2.10'), ('blocked 198.51.100.20')");
             else
-                File.WriteAllText(Path.Combine(Path.GetDirectoryName(LogDbPath), "export.txt"), "blocked 192.0.2.10\nblocked 198.51.100.20\n");
+                File.WriteAllText(Path.Combine(exportDir, "export.txt"), "blocked 192.0.2.10\nblocked 198.51.100.20\n");
             new FirewallManager().AddIPToFirewall("198.51.100.20");
 
             using (var form = new MainForm())
             {
                 form.Show();
                 Field<Button>(form, "btnScan").PerformClick();
+                Assert.Equal("正在扫描火绒日志...", Field<ToolStripStatusLabel>(form, "statusLabel").Text);
                 DateTime deadline = DateTime.Now.AddSeconds(30);
                 while (Field<bool>(form, "isScanRunning") && DateTime.Now < deadline)
                 {
