@@ -310,8 +310,14 @@ namespace AlneVel
             // then throws; uncaught on a pool thread, that would end the process.
             System.Threading.ThreadPool.QueueUserWorkItem(_ =>
             {
-                try { DoScanWork(); }
-                catch (InvalidOperationException) { isScanRunning = false; }
+                try
+                {
+                    DoScanWork();
+                }
+                catch (InvalidOperationException)
+                {
+                    isScanRunning = false;
+                }
             });
         }
 
@@ -478,8 +484,14 @@ namespace AlneVel
                         string content;
                         // A locked or unreadable file is skipped, so the other files are still
                         // read.
-                        try { content = File.ReadAllText(file, System.Text.Encoding.UTF8); }
-                        catch { continue; }
+                        try
+                        {
+                            content = File.ReadAllText(file, System.Text.Encoding.UTF8);
+                        }
+                        catch
+                        {
+                            continue;
+                        }
                         FirewallManager tmp = new FirewallManager();
                         List<string> ips = tmp.ParseIPsFromString(content);
                         foreach (string ip in ips)
