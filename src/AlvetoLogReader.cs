@@ -20,7 +20,7 @@ namespace AlneVel
 
         public AlvetoLogReader()
         {
-            // log.db 与导出的文本日志在同一目录
+            // log.db 与导出的文本日志在同一目录，导出日志也可能在其 exports 子目录
             LogDbPath = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 "Alveto", "Sysdiag", "log.db");
