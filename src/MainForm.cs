@@ -362,14 +362,6 @@ namespace AlneVel
             int addedCount = addResult != null ? addResult.Added : 0;
             int existedCount = addResult != null ? addResult.Existed : 0;
 
-            // final copies for the closure
-            var ipsForUi = resolved ?? new List<string>();
-            string finalResultError = resultError;
-            string finalAddError = addError;
-            int finalFailed = failedCount;
-            int finalAdded = addedCount;
-            int finalExisted = existedCount;
-
             // Without a window handle BeginInvoke cannot run, so the flag is cleared here instead
             // or no later scan could start.
             if (this.IsHandleCreated)
@@ -379,7 +371,7 @@ namespace AlneVel
                     try
                     {
                         // merge discovered ips for display
-                        foreach (string ip in ipsForUi)
+                        foreach (string ip in resolved)
                         {
                             if (!foundIPs.Contains(ip))
                             {
@@ -401,15 +393,15 @@ namespace AlneVel
                         else
                         {
                             msg = string.Format("扫描完成，共发现 {0} 个IP", foundIPs.Count);
-                            if (finalAdded > 0) msg += string.Format("，自动添加规则 {0} 个", finalAdded);
-                            if (finalExisted > 0) msg += string.Format("，已存在跳过 {0} 个", finalExisted);
-                            if (finalFailed > 0) msg += string.Format("，添加失败 {0} 个", finalFailed);
+                            if (addedCount > 0) msg += string.Format("，自动添加规则 {0} 个", addedCount);
+                            if (existedCount > 0) msg += string.Format("，已存在跳过 {0} 个", existedCount);
+                            if (failedCount > 0) msg += string.Format("，添加失败 {0} 个", failedCount);
                         }
 
-                        if (finalFailed > 0)
+                        if (failedCount > 0)
                         {
                             UpdateStatus(string.Format("{0}。失败原因: 添加防火墙规则需要管理员权限，请以管理员身份运行本程序。{1}",
-                                msg, finalAddError));
+                                msg, addError));
                             // Shown at most once per session, so repeated timer scans that fail do
                             // not keep popping dialogs.
                             if (!elevationPromptShown)
@@ -440,10 +432,10 @@ namespace AlneVel
                                 }
                             }
                         }
-                        else if (!string.IsNullOrEmpty(finalResultError))
+                        else if (!string.IsNullOrEmpty(resultError))
                         {
                             // non-critical warning (scan issue)
-                            UpdateStatus(msg + "。" + finalResultError);
+                            UpdateStatus(msg + "。" + resultError);
                         }
                         else
                         {
