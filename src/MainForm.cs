@@ -463,12 +463,12 @@ namespace AlneVel
             List<string> all = new List<string>();
             try
             {
-                string localAppData = Environment.GetFolderPath(
+                string commonAppData = Environment.GetFolderPath(
                     Environment.SpecialFolder.CommonApplicationData);
-                string exportDir = Path.Combine(localAppData, "Alveto", "Sysdiag");
+                string sysdiagDir = Path.Combine(commonAppData, "Alveto", "Sysdiag");
                 // Recursive, so the files in the exports subfolder that LoadLogFile looks at are
                 // read too.
-                var files = Directory.GetFiles(exportDir, "*.txt", SearchOption.AllDirectories);
+                var files = Directory.GetFiles(sysdiagDir, "*.txt", SearchOption.AllDirectories);
                 if (files.Length > 0)
                 {
                     foreach (string file in files)
@@ -484,8 +484,7 @@ namespace AlneVel
                         {
                             continue;
                         }
-                        FirewallManager tmp = new FirewallManager();
-                        List<string> ips = tmp.ParseIPsFromString(content);
+                        List<string> ips = firewallManager.ParseIPsFromString(content);
                         foreach (string ip in ips)
                         {
                             if (!all.Contains(ip)) all.Add(ip);
