@@ -39,7 +39,7 @@ namespace AlneVel
         /// True while the timer mode is on, as toggled by the scan button; isScanRunning tracks a
         /// single scan in flight.
         /// </summary>
-        private bool isScanning;
+        private bool isAutoScanOn;
         private bool isScanRunning; // prevents overlapping scans
         private bool elevationPromptShown; // elevation prompt shown this session
         private string logFilePath;
@@ -50,7 +50,7 @@ namespace AlneVel
             logReader = new AlvetoLogReader();
             firewallManager = new FirewallManager();
             foundIPs = new List<string>();
-            isScanning = false;
+            isAutoScanOn = false;
             isScanRunning = false;
             // Default target for AppendLog, beside the executable; LoadLogFile may replace it when
             // export files exist.
@@ -256,9 +256,9 @@ namespace AlneVel
 
         private void BtnScan_Click(object sender, EventArgs e)
         {
-            if (!isScanning)
+            if (!isAutoScanOn)
             {
-                isScanning = true;
+                isAutoScanOn = true;
                 btnScan.Text = "停止扫描";
                 // Range 1 to 60 minutes, so at most 3,600,000 ms, well within int; for example, 5
                 // gives 300,000.
@@ -271,7 +271,7 @@ namespace AlneVel
             }
             else
             {
-                isScanning = false;
+                isAutoScanOn = false;
                 btnScan.Text = "开始扫描";
                 scanTimer.Stop();
                 UpdateStatusLabel();
